@@ -106,7 +106,7 @@ namespace LordeTec
             });
 
             var connectionTask = _connection.StartAsync();
-            await connectionTask;
+            try { await connectionTask; } catch (Exception) { }
 
             if (_connection.State == HubConnectionState.Connected)
             {
