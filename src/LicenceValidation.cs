@@ -105,8 +105,7 @@ namespace LordeTec
                 }
             });
 
-            var connectionTask = _connection.StartAsync();
-            try { await connectionTask; } catch (Exception) { }
+            try { await _connection.StartAsync(); } catch (Exception) { }
 
             if (_connection.State == HubConnectionState.Connected)
             {
@@ -142,7 +141,7 @@ namespace LordeTec
 
         protected RegistrationData GetRegistrationData()
         {
-            var x = new RegistrationData()
+            return new RegistrationData()
             {
                 companyName = _companyName,
                 productName = _productName,
@@ -154,7 +153,6 @@ namespace LordeTec
                 .AddUserName()
                 .ToString()
             };
-            return x;
         }
 
 
